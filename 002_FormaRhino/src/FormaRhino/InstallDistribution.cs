@@ -48,5 +48,5 @@ public static class InstallDistribution
     /// URL users should open when they need a fresh install.
     /// All install paths route through Food4Rhino; the parameter is not used.
     /// </summary>
-    public static string GetUpdateDownloadUrl(string pluginFilePath) => Food4RhinoAppUrl;
+    public static string GetUpdateDownloadUrl(string pluginFilePath = null) => Food4RhinoAppUrl;
 }

@@ -3,7 +3,7 @@ using Forma.Elements;
 using Forma.Integrate;
 using Forma.Proposal;
 using FormaRhinoCore;
-using FormaRhinoCore.FormaClient;
+using static FormaRhinoCore.FormaClient;
 using static FormaRhinoCore.Utils;
 using FormaTypes;
 using Rhino;
@@ -24,6 +24,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Windows.Threading;
+
+using Licensing = FormaRhinoCore.Utils.Licensing;
+using Properties = Forma.Integrate.Properties;
+using Transform = Rhino.Geometry.Transform;
 
 namespace FormaRhino
 {
@@ -823,9 +827,9 @@ namespace FormaRhino
             // Curve based geometry
             if(info.Roads.Any())
             {
-                var roads = new MeshData(Color.FromArgb(156, 156, 156), plotWeight: 0);
+                var roads = new MeshData(Color.FromArgb(156, 156, 156), transpacency: 0);
                 Meshes[Category.Roads] = roads;
-                using (var curveData = new CurveData(info, default(System.Drawing.Color), Category.Roads, thickness: 1))
+                using (var curveData = new CurveData(info, default(System.Drawing.Color), Category.Roads, curveThickness: 1))
                     roads.FromRoadData(curveData, terrain, info.ScaleTf);
             }
 

@@ -6,14 +6,16 @@ using System.Windows.Markup;
 using Rhino;
 using Rhino.FileIO;
 using Rhino.Runtime;
+using Notifications = Rhino.Runtime.Notifications;
 
 using RhinoWindows;
 using RhinoWindows.Controls;
 
 using FormaRhinoCore;
 using System.Windows.Threading;
-using FormaRhino.Models;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
 
 namespace FormaRhino {
   /// <summary>
@@ -69,6 +71,37 @@ namespace FormaRhino {
     }
 
     private int N = 20;
+    private int loadingStep;
+
+    /// <summary>
+    /// Shows a ring of N polygons while a task runs, fading them so that the brightest one moves
+    /// one step each tick; hides the ring otherwise.
+    /// </summary>
+    void UpdateLoadingPolys(object sender, EventArgs e) {
+      if (Vm == null || !Vm.TaskIsRunning) {
+        Loading.Visibility = Visibility.Collapsed;
+        return;
+      }
+      if (Loading.Children.Count != N) {
+        Loading.Children.Clear();
+        for (int i = 0; i < N; i++) {
+          var transform = new TransformGroup();
+          transform.Children.Add(new TranslateTransform(0, -16));
+          transform.Children.Add(new RotateTransform(i * 360.0 / N));
+          Loading.Children.Add(new Polygon {
+            Points = new PointCollection { new Point(-2, -4), new Point(2, -4), new Point(1, 4), new Point(-1, 4) },
+            Fill = Brushes.Gray,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            RenderTransform = transform,
+          });
+        }
+      }
+      Loading.Visibility = Visibility.Visible;
+      loadingStep = (loadingStep + 1) % N;
+      for (int i = 0; i < N; i++)
+        Loading.Children[i].Opacity = (double)((i - loadingStep + N) % N + 1) / N;
+    }
 
     private void SiteButton_Click(object sender, RoutedEventArgs e) {
       Vm.FetchFromForma();

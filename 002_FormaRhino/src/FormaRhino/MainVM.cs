@@ -8,6 +8,8 @@ using Rhino;
 using Rhino.PlugIns;
 using Newtonsoft.Json;
 using Forma;
+using Proposal = Forma.Proposal;
+using Site = Forma.Site;
 using SharpGLTF.Validation;
 using Sentry;
 using System.Collections.Specialized;
@@ -269,11 +271,11 @@ namespace FormaRhino
             // Worker tasks call these delegates. BeginInvoke marshals to the dispatcher captured
             // in the constructor, since ObservableCollections bound to WPF must change on their
             // owner thread.
-            UpdateProposals += (List<UxItem> proposals) => LocalThread.BeginInvoke(UpdateProposalsAction, proposals);
-            UpdateMeshData += (List<CategoryMeshData> newData) => LocalThread.BeginInvoke(UpdateMeshDataAction, newData);
+            UpdateProposals += (List<UxItem> proposals) => LocalThread.BeginInvoke(DispatcherPriority.Normal, UpdateProposalsAction, proposals);
+            UpdateMeshData += (List<CategoryMeshData> newData) => LocalThread.BeginInvoke(DispatcherPriority.Normal, UpdateMeshDataAction, newData);
             AddNotification += (string t, string b) =>
             {
-                LocalThread.BeginInvoke((Action )delegate
+                LocalThread.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                 {
                     Notifications.Add(FormaNotification.Create(t, b, false));
                     // Only informational notifications restart the hide timer. Error notifications
@@ -283,8 +285,8 @@ namespace FormaRhino
                 });
             };
             AddErrorNotification += (string b, int? statusCode) =>
-                LocalThread.BeginInvoke((Action)delegate { Notifications.Add(FormaNotification.Create("Error", b, true, statusCode)); });
-            RemoveNotification += (string i) => LocalThread.BeginInvoke(RemoveNotificationAction, i);
+                LocalThread.BeginInvoke(DispatcherPriority.Normal, (Action)delegate { Notifications.Add(FormaNotification.Create("Error", b, true, statusCode)); });
+            RemoveNotification += (string i) => LocalThread.BeginInvoke(DispatcherPriority.Normal, RemoveNotificationAction, i);
 
             HideNotificationsTimer.Interval = TimeSpan.FromSeconds(8);
             HideNotificationsTimer.Tick += HideNotificationsAction;
@@ -293,7 +295,7 @@ namespace FormaRhino
             // the project name.
             Autodesk.DataExchange.Authentication.ForgeAuthentication.LoginFailed += () =>
             {
-                LocalThread.BeginInvoke((Action)delegate
+                LocalThread.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                 {
                     Url = null;
                 });

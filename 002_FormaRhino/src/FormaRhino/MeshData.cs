@@ -10,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using Transform = Rhino.Geometry.Transform;
+
 namespace FormaRhino
 {
 /// <summary>

@@ -1,5 +1,5 @@
 using Forma;
-using FormaRhinoCore.FormaClient;
+using static FormaRhinoCore.FormaClient;
 using FormaTypes;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;

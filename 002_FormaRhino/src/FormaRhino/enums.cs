@@ -36,6 +36,7 @@ public enum LayerSelectionMode
     Clear,
     ThisLayerOnly,
     NestedOnly,
+    InheritGlobal,
 }
 
 /// <summary>
@@ -43,6 +44,7 @@ public enum LayerSelectionMode
 /// </summary>
 public enum DisplayType
 {
+    None,
     UNSUPPORTED_Buildings,
     Generic,
     Vegetation,

@@ -22,7 +22,7 @@ public static partial class FormaClient
         {
 
         }
-        public void Error(Exception exception)
+        public void Error(Exception exception, [CallerMemberName] string caller = null)
         {
         }
         public void Error(string message, [CallerMemberName] string caller = null)

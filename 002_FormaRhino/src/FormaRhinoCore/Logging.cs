@@ -200,7 +200,7 @@ namespace FormaRhinoCore
 			ShowErrorToUserAction?.Invoke(title, message, statusCode);
 		}
 		
-		public static void ReportAction(ProjectData data, string action, bool isVersion2, params (string, object?)[] actionParameters)
+		public static void ReportAction(ProjectData data, string action, bool isVersion2 = false, params (string, object?)[] additionalData)
 		{
 			actionTag = action;
 			
@@ -209,7 +209,7 @@ namespace FormaRhinoCore
 
 			var props = new Segment.Model.Properties();
 
-			foreach (var (name, value) in actionParameters.Where(pr => !string.IsNullOrWhiteSpace(pr.Item1)))
+			foreach (var (name, value) in additionalData.Where(pr => !string.IsNullOrWhiteSpace(pr.Item1)))
 				props[name] = value ?? "";
 
 			props["RHINO_VERSION"] = RhinoVersion;

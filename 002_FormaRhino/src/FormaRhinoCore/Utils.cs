@@ -177,7 +177,7 @@ namespace FormaRhinoCore
 			}
 		}
 
-		public static Licensing GetLicensingData(FormaElement elem, string dataType)
+		public static Licensing GetLicensingData(this FormaElement elem, string dataType)
 		{
 			var metaLicensing = elem?.Metadata?.Licensing;
 			if (metaLicensing == null)

@@ -29,7 +29,7 @@ namespace Autodesk.DataExchange.Core.Interface
         /// Common error logging 
         /// </summary>
         /// <param name="exception">The exception.</param>
-        void Error(Exception exception);
+        void Error(Exception exception, [CallerMemberName] string caller = null);
         /// <summary>
         /// Warns the specified message.
         /// </summary>

@@ -1,0 +1,7 @@
+namespace Forma
+{
+    public interface IAccessToken
+    {
+        string GetAccessToken();
+    }
+}
