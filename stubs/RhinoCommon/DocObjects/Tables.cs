@@ -165,9 +165,15 @@ namespace Rhino.DocObjects.Tables
                 return -1;
             var xf = Geometry.Transform.Translation(Point3d.Origin - basePoint);
             var attrs = attributes?.ToList() ?? new List<ObjectAttributes>();
-            var members = geometry.Select((g, i) => new RhinoObject(g, i < attrs.Count ? attrs[i]?.Duplicate() : null).Transformed(xf)).ToArray();
             lock (definitions)
             {
+                // A nested block (InstanceReferenceGeometry) becomes an instance of its definition.
+                var members = geometry.Select((g, i) =>
+                {
+                    var a = i < attrs.Count ? attrs[i]?.Duplicate() : null;
+                    var o = g is InstanceReferenceGeometry r ? new InstanceObject(definitions.First(d => d.Id == r.ParentIdefId), r.Xform, a) : new RhinoObject(g, a);
+                    return o.Transformed(xf);
+                }).ToArray();
                 definitions.Add(new InstanceDefinition(doc, definitions.Count, name, description, members));
                 return definitions.Count - 1;
             }
