@@ -796,8 +796,7 @@ namespace FormaRhino
             bool baseLayers = false;
             if (info.MayHaveDuplicateGeometry)
             {
-                // Answering No sets baseLayers. That flag is passed to FromChildElements for
-                // buildings, constraints and generic elements, but not for trees.
+                // Answering No sets baseLayers, which FromChildElements uses to skip those children.
                 if (Rhino.UI.Dialogs.ShowMessage($"Some of the fetched Forma content originated from Rhino. Would you still like to add it to your project?{Environment.NewLine}{Environment.NewLine}Note that this might lead to duplicate geometry.", "Duplicate Content", Rhino.UI.ShowMessageButton.YesNo, Rhino.UI.ShowMessageIcon.Question) == Rhino.UI.ShowMessageResult.No)
                     baseLayers = true;
             }
@@ -814,7 +813,7 @@ namespace FormaRhino
             if (info.Trees.Any())
             {
                 var trees = new MeshData(Color.FromArgb(92, 202, 92));
-                trees.FromChildElements(info, Category.Vegetation);
+                trees.FromChildElements(info, Category.Vegetation, baseLayers);
                 Meshes[Category.Vegetation] = trees;
             }
 
