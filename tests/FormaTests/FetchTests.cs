@@ -97,6 +97,11 @@ namespace FormaTests
                     var box = Box(d.Geometry);
                     Assert.InRange(box.Min.Z - Height(terrain, box.Center), -0.1, 0.1);
                 }
+                // Curves lie on the terrain (parking a little above it); the rails stay an open line.
+                foreach (var d in Drawn.Where(d => d.Method == "DrawCurve"))
+                    Assert.All(((PolylineCurve)d.Geometry).ToPolyline(), p => Assert.Equal(d.Color.B == 224 ? 0.2 : 0, p.Z - Height(terrain, p), 3));
+                var rails = ((PolylineCurve)Drawn.Single(d => d.Color.R == 25).Geometry).ToPolyline();
+                Assert.Equal((-100, 90, 100, 70), (rails.First().X, rails.First().Y, rails.Last().X, rails.Last().Y));
                 // The road is a mesh laid half a metre above the terrain.
                 var road = (Mesh)Drawn.Single(d => d.Color.R == 156).Geometry;
                 Assert.NotEmpty(road.Faces);
@@ -126,20 +131,23 @@ namespace FormaTests
         }
 
         [Fact]
-        public void MissingBuildingMeshIsReportedAndUnexportableBuildingsAreNotBaked()
+        public void LockedAndMissingContentIsReportedAndLockedContentIsNotBaked()
         {
             var vm = Fetch("variant-proposal");
             Host.Run(() =>
             {
                 Assert.Contains(vm.Notifications, n => n.IsError && n.Body == "Some buildings could not be imported - mesh data missing.");
-                // Building B and the terrain still load; the site limit is the terrain's box.
+                Assert.Contains(vm.Notifications, n => n.Title == "Licensing restrictions" && n.Body.StartsWith("Terrain and surrounding building data"));
+                // Building B loads; the locked terrain is shown as a flat box at its lowest point; the site limit is the terrain's box.
                 Assert.Contains(Drawn, d => Box(d.Geometry).Min.X == 30 && Box(d.Geometry).Max.X == 40);
-                Assert.Equal(800, TerrainMesh.Faces.Count);
+                Assert.Contains(Drawn, d => d.Geometry is Mesh m && m.Faces.Count == 2 && Box(m).Min.X == -100 && Box(m).Max.Z == Box(m).Min.Z);
                 Assert.Equal(-100, Box(Block("FormaSiteBoundary").InstanceDefinition.GetObjects().Single().Geometry).Min.Y, 3);
-                // Building B is the only one with a mesh and is not exportable.
+                // Building B is the only one with a mesh and is not exportable; the flat terrain and its thickness are.
                 Item(vm, Buildings).NotifyPropertyChanged("BakeRequested");
+                Item(vm, Terrain).NotifyPropertyChanged("BakeRequested");
                 Assert.Null(Block("FormaBuildings"));
                 Assert.True(Item(vm, Buildings).Show);
+                Assert.Equal(2, Block("FormaTerrain").InstanceDefinition.GetObjects().Length);
             });
             Host.Run(() => Assert.Contains(vm.Notifications, n => n.Title == "Export Limitations" && n.Body == "Buildings could not be exported due to licensing resrictions."));
         }
@@ -248,6 +256,7 @@ namespace FormaTests
         [Fact]
         public void TerrainModeIsStoredAndSwitchesTheTexture()
         {
+            Host.Run(() => MainVM.Instance.Settings.TerrainMode = (int)MapMode.Satellite);
             var vm = Fetch();
             Host.Run(() =>
             {

@@ -64,7 +64,7 @@ internal class CurveData : MeshData
                     // when projection returns null; other categories have each vertex projected
                     // instead.
                     if (terrainData is not null && cat is Category.Rails)
-                        g = (terrainData.ProjectCurve(polyline.ToPolylineCurve(), 0,info.ScaleTf.M00) ??
+                        g = (terrainData.ProjectCurve(polyline.ToPolylineCurve(), 0,info.ScaleTf.M00, false) ??
                              polyline).ToPolylineCurve();
                     else if (terrainData is not null)
                         g = new PolylineCurve(terrainData!.ProjectPoints(polyline.ToArray()));

@@ -96,6 +96,8 @@ namespace FormaRhino
                 var minZ = vertices.Min(p => p.Z);
 
                 basicMesh = new Mesh();
+                // The flat stand-in is exportable, as the thickness is.
+                Licensing[basicMesh] = new() { Exportable = true, DataType = "Terrain" };
 
                 // add the vertices
                 basicMesh.Vertices.AddVertices(
