@@ -14,13 +14,11 @@ public class FormaNotification : NotifierBase
   private class LogoutNotification : FormaNotification
   {
     /// <summary>
-    /// Empty title and body are replaced just below; true makes it show as an error.
+    /// True makes it show as an error.
     /// </summary>
-    public LogoutNotification() : base("", "", true)
+    public LogoutNotification() : base("No access to this Forma data",
+      "You don't have access to this Forma data with the current account. Please request access in Forma or log in with another account that has access.", true)
     {
-      Title = "No access to this Forma data";
-      Body =
-        "You don't have access to this Forma data with the current account. Please request access in Forma or log in with another account that has access.";
       ShowButtonContent = "Log into another account";
       TrimBodyText = false;
     }
