@@ -34,6 +34,7 @@ namespace FormaRhino
       // Logging failures are ignored so that they never stop the plug-in from loading.
       try { Logging.Register(); } catch { }
       RhinoApp.Initialized += OnRhinoInitializedForMigration;
+      RhinoApp.Initialized += CloseMainPanel;
       return base.OnLoad(ref errorMessage);
     }
 
