@@ -18,8 +18,6 @@ namespace Rhino
         // The host's part: the real host raises these and runs commands itself.
         public static void RaiseInitialized() => Initialized?.Invoke(null, EventArgs.Empty);
 
-        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-
         /// <summary>Runs the command whose English name is typed (leading '_' or '-' ignored).</summary>
         public static bool RunScript(string script, bool echo)
         {

@@ -32,7 +32,6 @@ namespace Rhino.Runtime.Notifications
 
         /// <summary>Changes each time the notification is shown or hidden as a modal.</summary>
         public Guid ShowEventId { get; private set; }
-        public bool IsModalShown { get; private set; }
 
         /// <summary>A caller's own key/value pairs; null for a key never set.</summary>
         public string this[string key]
@@ -41,13 +40,12 @@ namespace Rhino.Runtime.Notifications
             set => values[key] = value;
         }
 
-        public void ShowModal() => SetModal(true);
+        public void ShowModal() => NewShowEvent();
 
-        public void HideModal() => SetModal(false);
+        public void HideModal() => NewShowEvent();
 
-        void SetModal(bool shown)
+        void NewShowEvent()
         {
-            IsModalShown = shown;
             ShowEventId = Guid.NewGuid();
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowEventId)));
         }
