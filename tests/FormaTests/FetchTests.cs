@@ -110,6 +110,21 @@ namespace FormaTests
         }
 
         [Fact]
+        public void RoadAndShapeOutlinesAreClosedRings()
+        {
+            var curveData = typeof(MainVM).Assembly.GetType("FormaRhino.CurveData");
+            // A loop road (its last point repeats the first) gives two closed offset rings.
+            var square = new List<Point2D> { new(0, 0), new(10, 0), new(10, 10), new(0, 10), new(0, 0) };
+            var (left, right) = ((List<Point2D>, List<Point2D>))curveData.GetMethod("CreatePolygonFromClosedLineElement").Invoke(null, new object[] { square, 1.0 });
+            foreach (var ring in new[] { left, right })
+                Assert.Equal((5, ring[0].X, ring[0].Y), (ring.Count, ring[4].X, ring[4].Y));
+            // A shape feature without polygon coordinates (here a multipolygon) gives an empty ring.
+            var rings = (List<Polyline>)curveData.GetMethod("ReadPolygonPoints", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { new Forma.GeoJson.Feature { Geometry = new Forma.GeoJson.Geometry { MultiPolygonCoordinates = new() } } });
+            Assert.Empty(rings.Single());
+        }
+
+        [Fact]
         public void MillimetreModelIsScaled()
         {
             Fetch(prepare: () => Doc.ModelUnitSystem = UnitSystem.Millimeters);

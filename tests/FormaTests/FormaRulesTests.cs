@@ -154,13 +154,14 @@ namespace FormaTests
         {
             var f = GeoJsonParser.Parse(@"{""type"":""FeatureCollection"",""features"":[
                 {""id"":""a"",""geometry"":{""type"":""POLYGON"",""coordinates"":[[[1,2],[3,4,5]]]},""properties"":{""height"":7,""stroke"":""#fff""}},
-                {""id"":""b"",""geometry"":{""type"":""LineString"",""coordinates"":[[1,2],[3,4]]},""properties"":{""stroke"":{""color"":""red"",""lineWidth"":2}}},
+                {""id"":""b"",""geometry"":{""type"":""LineString"",""coordinates"":[[1,2],[3,4,5],[6,7]]},""properties"":{""stroke"":{""color"":""red"",""lineWidth"":2}}},
                 {""id"":""c"",""geometry"":{""type"":""MultiPolygon"",""coordinates"":[[[[0,0,1]]],[[[2,2]]]]},""properties"":{""stroke"":5}},
                 {""id"":""d"",""geometry"":{""type"":""Point"",""coordinates"":[1,2]}},
                 {""id"":""e"",""geometry"":{""type"":""Polygon""}}]}").Features;
             Assert.Equal(new[] { new Point3D(1, 2, 0), new Point3D(3, 4, 5) }, f[0].Geometry.Coordinates[0]);
             Assert.Equal((7.0, "#fff"), (f[0].Properties.Height, f[0].Properties.Stroke.Color));
-            Assert.Equal((3.0, 4.0), (f[1].Geometry.LineStringCoordinates[1].X, f[1].Geometry.LineStringCoordinates[1].Y));
+            // A line string vertex's Z is skipped.
+            Assert.Equal(new[] { 1.0, 2, 3, 4, 6, 7 }, f[1].Geometry.LineStringCoordinates.SelectMany(p => new[] { p.X, p.Y }));
             Assert.Equal(("red", (double?)2), (f[1].Properties.Stroke.Color, f[1].Properties.Stroke.LineWidth));
             Assert.Equal(new Point3D(2, 2, 0), f[2].Geometry.MultiPolygonCoordinates[1][0][0]);
             Assert.Null(f[2].Properties.Stroke);

@@ -20,5 +20,12 @@ namespace FormaTests
             Assert.Equal(properties, Panels.SiblingOf(typeof(MainPanelHost).GUID));
             Panels.ClosePanel(properties);
         }
+
+        [Fact]
+        public void RhinoObjectLookupGivesNullForWhatIsNoObjectId()
+        {
+            Assert.Null(FormaRhinoCore.Utils.TryGetRhinoObject("not-a-guid"));
+            Assert.Null(FormaRhinoCore.Utils.TryGetRhinoObject(new { ReferenceID = (string)null }));
+        }
     }
 }

@@ -184,6 +184,8 @@ namespace FormaTests
                 };
                 for (int i = 0; i < 51; i++)
                     Add(MeshOf(P(i, 2, 0), P(i + 0.5, 2, 0), P(i, 3, 0)), many);
+                // The joined mesh is sent even when the layer's last object gives an empty mesh.
+                Add(new Mesh(), many);
                 Item("Push").IsChecked = Item("Many").IsChecked = true;
                 Item("Many").Category = new UxItem(DisplayType.Vegetation);
                 return r.ToDictionary(kv => kv.Key, kv => kv.Value.ToString());
@@ -225,12 +227,13 @@ namespace FormaTests
         public void SecondPushUpdatesTheElementsAndRemovesTheObjectsGoneFromTheLayers()
         {
             Open();
-            var (a, b, c) = Host.Run(() =>
+            var (a, b, c, d) = Host.Run(() =>
             {
                 Layer push = AddLayer("Push");
                 AddLayer("Other");
                 Item("Push").IsChecked = true;
-                return (Add(Box(P(0, 0, 0), P(1, 1, 1)), push).ToString(), Add(Box(P(2, 0, 0), P(3, 1, 1)), push).ToString(), Add(Box(P(4, 0, 0), P(5, 1, 1)), push).ToString());
+                return (Add(Box(P(0, 0, 0), P(1, 1, 1)), push).ToString(), Add(Box(P(2, 0, 0), P(3, 1, 1)), push).ToString(), Add(Box(P(4, 0, 0), P(5, 1, 1)), push).ToString(),
+                    Add(MeshOf(P(6, 0, 0), P(7, 0, 0), P(7, 1, 0)), push).ToString());
             });
             Push();
             var first = Pushed(out var p1);
@@ -239,13 +242,18 @@ namespace FormaTests
                 Doc.Objects.Delete(Guid.Parse(a), true);
                 Doc.Objects.FindId(Guid.Parse(c)).Attributes.LayerIndex = Doc.Layers.FindName("Other").Index;
                 Doc.Objects.Transform(Guid.Parse(b), Transform.Translation(new Vector3d(0, 0, 1000)), true);
+                // A mesh without faces gives no GLB, so its update fails.
+                ((Mesh)Doc.Objects.FindId(Guid.Parse(d)).Geometry).Faces.Clear();
             });
-            Push();
+            Assert.True(Push().Single().IsError);
             var second = Pushed(out var p2);
 
             Assert.Equal(Revision(p1) + 1, Revision(p2));
-            Assert.False(second.ContainsKey(a) || second.ContainsKey(c));
-            Assert.DoesNotContain(p2.Children, ch => ch.Urn == first[a].Child.Urn || ch.Urn == first[c].Child.Urn || ch.Urn == first[b].Child.Urn);
+            Assert.False(second.ContainsKey(a));
+            Assert.DoesNotContain(p2.Children, ch => ch.Urn == first[a].Child.Urn || ch.Urn == first[b].Child.Urn);
+            // The element of an object on a layer left out of the push stays, and so does the old one of a failed update.
+            Assert.Equal(first[c].Child.Urn, second[c].Child.Urn);
+            Assert.Equal(first[d].Child.Urn, second[d].Child.Urn);
             UrnHandling.Components u1 = UrnHandling.ParseElementUrn(first[b].Child.Urn), u2 = UrnHandling.ParseElementUrn(second[b].Child.Urn);
             Assert.Equal(u1.Id, u2.Id);
             Assert.Equal(int.Parse(u1.Revision) + 1, int.Parse(u2.Revision));

@@ -93,6 +93,20 @@ namespace FormaTests
             Assert.False(vm.UserLoggedIn);
             // The next call that needs a token starts the browser sign-in, which cannot open a browser here.
             Assert.Throws<Win32Exception>(() => new FormaRhinoCore.FormaClient.Authenticator().GetAccessToken());
+            // So does a refresh token that the server rejects, and each sign-in makes a new PKCE verifier.
+            var auth = typeof(FormaRhinoCore.FormaClient.Authenticator).GetField("forgeAuth", Internal).GetValue(null);
+            void Set(string field, object value) => auth.GetType().BaseType.GetField(field, Internal).SetValue(auth, value);
+            var verifier = auth.GetType().GetField("codeVerifier", Internal);
+            var firstVerifier = verifier.GetValue(null);
+            Set("_refreshToken", "not-issued");
+            Assert.Throws<Win32Exception>(() => new FormaRhinoCore.FormaClient.Authenticator().GetAccessToken());
+            Assert.NotEqual(firstVerifier, verifier.GetValue(null));
+            // A profile request that the user-profile host refuses gives no profile.
+            Set("_token", "not-issued");
+            Set("_expiry", DateTime.Now.AddHours(1));
+            var refused = Assert.Throws<TargetInvocationException>(() => auth.GetType().GetMethod("GetUserInfo").Invoke(auth, null));
+            Assert.IsType<System.Net.Http.HttpRequestException>(refused.InnerException);
+            Assert.False(vm.UserLoggedIn);
             SignIn();
 
             // A timed-out sign-in raises LoginFailed; the view model then clears the URL.
@@ -166,7 +180,7 @@ namespace FormaTests
                 Assert.True(vm.HasNotifications);
                 Assert.True(error.IsError);
                 Assert.Equal(Notification.Severity.Error, Of(error).SeverityLevel);
-                // Show, then the host notification's Dismiss button removes the one shown.
+                // The host notification's Dismiss button removes its own notification.
                 second.Show();
                 Of(second).ButtonClicked(ButtonType.Confirm);
             });
@@ -261,6 +275,25 @@ namespace FormaTests
             Assert.DoesNotContain(NotificationCenter.Notifications, n => n.Title == "Install Forma from Food4Rhino" || n.Title == "Remove previous Forma install");
             var resolve = (Delegate)typeof(AppDomain).GetField("AssemblyResolve", Internal).GetValue(AppDomain.CurrentDomain);
             Assert.Contains(resolve.GetInvocationList(), d => d.Method.DeclaringType == typeof(CustomAssemblyResolver));
+
+            // The double-install notice: "Remind me later" keeps it for a later start-up; an uninstaller that
+            // cannot be started is reported on the command line.
+            const string User = @"HKEY_CURRENT_USER\Software\Autodesk\forma-rhino", Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A82FBA74-5FB7-4CC2-834E-4060C2F4DBB2}";
+            var button = typeof(FormaPlugin).Assembly.GetType("FormaRhino.LegacyInstallMigration").GetMethod("OnDoubleInstallButton", Internal);
+            Microsoft.Win32.Registry.SetValue(User, "legacyInstallMigrationDismissed", "0");
+            button.Invoke(null, new object[] { ButtonType.Cancel });
+            Assert.Equal("0", Microsoft.Win32.Registry.GetValue(User, "legacyInstallMigrationDismissed", null));
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Uninstall))
+                key.SetValue("UninstallString", "\"/nonexistent/unins000.exe\" /SILENT");
+            try
+            {
+                button.Invoke(null, new object[] { ButtonType.Confirm });
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Uninstall);
+            }
+            Assert.Equal("0", Microsoft.Win32.Registry.GetValue(User, "legacyInstallMigrationDismissed", null));
         }
 
         [Fact]

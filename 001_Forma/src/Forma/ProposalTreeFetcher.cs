@@ -149,13 +149,22 @@ namespace Forma
                 }))
                 .ToArray();
 
-            foreach (var responseTask in Task.WhenAll(responses).GetAwaiter().GetResult())
+            try
             {
-                // Each response is disposed after its stream has been read into byte arrays, so
-                // the stored bytes do not depend on the stream.
-                using var response = responseTask;
-                foreach (var kv in ParseBlobsBatchResponse(response.Stream))
-                    _blobBytesById[kv.Key] = kv.Value;
+                foreach (var responseTask in Task.WhenAll(responses).GetAwaiter().GetResult())
+                {
+                    // Each response is disposed after its stream has been read into byte arrays, so
+                    // the stored bytes do not depend on the stream.
+                    using var response = responseTask;
+                    foreach (var kv in ParseBlobsBatchResponse(response.Stream))
+                        _blobBytesById[kv.Key] = kv.Value;
+                }
+            }
+            finally
+            {
+                // When one request or parse fails, the responses not yet read are disposed too.
+                foreach (var responseTask in responses.Where(t => t.Status == TaskStatus.RanToCompletion))
+                    responseTask.Result.Dispose();
             }
 
             foreach (var blobId in geoJsonBlobIds)

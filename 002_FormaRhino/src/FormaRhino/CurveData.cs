@@ -144,7 +144,7 @@ internal class CurveData : MeshData
             pts.Add(pts.First());
         }
 
-        return new Polyline(pts);
+        return pts == null ? new Polyline() : new Polyline(pts);
     }
 
     private static IEnumerable<List<Polyline>> GetParkingPoints(SiteInfo info, Forma.Elements.FormaElement elem) {
@@ -256,7 +256,8 @@ internal class CurveData : MeshData
 
         // The last point repeats the first, so it is excluded; indices wrap with modulo so each
         // real vertex, including the one at index 0 via the final iteration, gets a mitred offset.
-        // Left and right stay as separate rings, not one outline.
+        // Left and right stay as separate rings, not one outline; each is closed by repeating its
+        // first point.
         var count = points.Count - 1;
         for (var ix = 0; ix < count; ix++) {
             // Vertex offset is placed at points[ix0], so the pair list starts at the second point
@@ -265,6 +266,8 @@ internal class CurveData : MeshData
             var ix1 = (ix + 2) % count;
             AppendOffsetPoints(points[ix], points[ix0], points[ix1], width, l, r);
         }
+        l.Add(l[0]);
+        r.Add(r[0]);
 
         return (l, r);
     }
@@ -275,8 +278,9 @@ internal class CurveData : MeshData
         var unitB = UnitVectorBetween(unitA, LineUnitVecRot90(b, c));
         // Mitre length: the offset along the bisector is dist / cos(half the turn angle). For a 90
         // degree turn cos is about 0.707, so a half-width of 3 becomes about 4.24. A near-reversal
-        // makes the cosine approach zero and the mitre very long.
-        var h = dist / CosAngleBetween(unitA, unitB);
+        // makes the cosine approach zero and the mitre very long; an exact reversal has no
+        // bisector, and both offsets stay on b.
+        var h = DivideBy(dist, CosAngleBetween(unitA, unitB));
         left.Add(AddScaledVecToPoint(b, unitB, h));
         right.Add(AddScaledVecToPoint(b, unitB, -h));
     }

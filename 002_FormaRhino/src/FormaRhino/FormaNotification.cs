@@ -80,13 +80,13 @@ public class FormaNotification : NotifierBase
     // This key is what GetRhinoNotification matches on; without it the notification can never be
     // shown or removed.
     n["Id"] = Id;
-    // Replaces the description set above. A first line under 70 characters wins, otherwise the
-    // body is cut to 70 characters plus "...". For example, a 100-character body with no newline
-    // gives its first 70 characters and "...".
+    // Replaces the description set above. A first line under 70 characters wins, then a body of
+    // at most 70 characters, otherwise the body is cut to 70 characters plus "...". For example, a
+    // 100-character body with no newline gives its first 70 characters and "...".
     var firstLine = body.IndexOf('\n');
     if (firstLine > 0 && firstLine < maxDescriptionLength)
       n.Description = body.Substring(0, firstLine);
-    else if (body.Length < maxDescriptionLength)
+    else if (body.Length <= maxDescriptionLength)
       n.Description = body;
     else
       n.Description = body.Substring(0, maxDescriptionLength) + "...";
@@ -98,12 +98,12 @@ public class FormaNotification : NotifierBase
     return global::Rhino.Runtime.Notifications.NotificationCenter.Notifications.FirstOrDefault(n => Id == n["Id"]);
   }
 
-  public static void Dismiss(ButtonType bt)
+  public void Dismiss(ButtonType bt)
   {
     if (bt != ButtonType.Confirm)
       return;
-    // Removes the last notification shown, not necessarily the one whose button was clicked.
-    MainVM.Instance.RemoveNotification(MainVM.Instance.LastShownNotificationId);
+    // Removes this notification, the one whose button was clicked.
+    MainVM.Instance.RemoveNotification(Id);
   }
 
   /// <summary>

@@ -27,10 +27,8 @@ internal class FormaUrnLookup
   {
     if (!PreviousUrnMap.TryGetValue(projectId, out var rhinoToUrn))
     {
-      rhinoToUrn = new ConcurrentDictionary<Guid, string>();
-      // Two threads racing here can each create a map, and one map can replace the other, losing
-      // entries.
-      PreviousUrnMap[projectId] = rhinoToUrn;
+      // Two threads racing here get the same map, so no entries are lost.
+      rhinoToUrn = PreviousUrnMap.GetOrAdd(projectId, new ConcurrentDictionary<Guid, string>());
     }
 
     rhinoToUrn[rhinoId] = formaId;

@@ -59,12 +59,23 @@ namespace FormaRhino
             // only after it starts a process.
             if (button == ButtonType.Confirm)
             {
-                TryLaunchLegacyUninstaller();
+                // A declined elevation prompt or a missing uninstaller is reported to the command
+                // line instead of escaping into the host.
+                try
+                {
+                    TryLaunchLegacyUninstaller();
+                }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine($"Forma: could not start the legacy uninstaller ({ex.Message}).");
+                }
                 return;
             }
 
-            // Any button other than Confirm suppresses this notice on later startups.
-            MarkDismissed(DoubleInstallDismissedValue);
+            // "Remind me later" (Cancel) shows the notice again on a later startup; any other
+            // button suppresses it.
+            if (button != ButtonType.Cancel)
+                MarkDismissed(DoubleInstallDismissedValue);
         }
 
         private static void ShowFood4RhinoNudgeNotification()

@@ -178,14 +178,14 @@ namespace FormaRhino
                 for (int i = 0; i < allMeshes.Count; ++i)
                 {
                     var (mesh, elemId) = allMeshes[i];
-                    if (!mesh.Vertices.Any()) continue;
+                    // When joining, the last index goes on to export the joined mesh even if its own
+                    // mesh has no vertices.
+                    if (!mesh.Vertices.Any() && !(joinMeshes && i == allMeshes.Count - 1)) continue;
                     if (joinMeshes)
                     {
                         joinedMesh.Append(mesh);
                         syncedRhinoChildIds.Add(elemId);
-                        // When joining, only the last index falls through to export. If that last
-                        // mesh has no vertices, the earlier continue skips the export as well, and
-                        // the joined mesh is never sent.
+                        // When joining, only the last index falls through to export.
                         if (i != allMeshes.Count - 1) continue;
                     }
                     var meshToExport = joinMeshes ? joinedMesh : mesh;
@@ -207,11 +207,9 @@ namespace FormaRhino
 
                     sentIds.Add(elementId);
                     // A URN already stored for this element means the element is updated in place.
-                    // Its old URN is also marked for removal from the child list, because the
-                    // update returns a new URN.
+                    // Its old URN is removed from the child list once the update has returned a
+                    // new URN (see the results below).
                     PreviousUrnMap.GetPreviousUrn(Project.ProjectId, elementId, out string elemPreviousUrn);
-                    if (elemPreviousUrn != null)
-                        oldKeys.Add(elemPreviousUrn);
 
                     var elementLabel = joinMeshes ? layerItem.Name : $"{layerItem.Name} ({elemId})";
                     // The task closure captures only plain data (bytes, strings, ids) and never
@@ -330,13 +328,15 @@ namespace FormaRhino
                     var res = results[i];
                     var newUrn = res.Urn;
                     // A blank URN means the create or update failed. That element keeps its old
-                    // URN mapping, so the next push retries the same update rather than creating a
-                    // duplicate.
+                    // URN mapping and its old child, so the next push retries the same update rather
+                    // than creating a duplicate.
                     if (string.IsNullOrWhiteSpace(newUrn))
                     {
                         failedOperations.Add(res);
                         continue;
                     }
+                    if (PreviousUrnMap.GetPreviousUrn(Project.ProjectId, id, out var updatedUrn))
+                        oldKeys.Add(updatedUrn);
                     PreviousUrnMap.StorePreviousUrn(Project.ProjectId, id, newUrn);
                     var components = UrnHandling.ParseElementUrn(newUrn);
                     // The child key is built as "id.revision" from the new element URN, so every
@@ -351,10 +351,16 @@ namespace FormaRhino
                 // currently in the document — any missing GUID whose URN is still in the
                 // proposal's child list is an orphan and is removed below.
                 var trackedGuids = PreviousUrnMap.GetRhinoIds(Project.ProjectId);
-                // Any tracked GUID not sent in this push belongs to an object that has been
-                // deleted, moved to another layer or left out of the selection. Its last URN is
-                // treated as stale and removed from the proposal.
+                // Any tracked GUID not sent in this push belongs to an object (or joined layer) that
+                // has been deleted or gives no mesh any more, or to one on a layer left out of this
+                // push. Its last URN is treated as stale and removed from the proposal, except in
+                // the last case: objects and layers still in the document on layers that were not
+                // pushed keep their elements.
                 trackedGuids.ExceptWith(sentIds);
+                var pushedLayerIds = layers.Select(l => l.UniqueId).ToHashSet();
+                trackedGuids.RemoveWhere(id => Doc.Objects.FindId(id) is { } o
+                    ? !pushedLayerIds.Contains(LayerUniqueId(o.Attributes.LayerIndex))
+                    : Doc.Layers.FindId(id) is { IsDeleted: false } && !pushedLayerIds.Contains(id));
                 // Objects that were folded into a joined layer mesh are included as well, so their
                 // earlier per-object elements are dropped in favour of the single layer element.
                 syncedRhinoChildIds.UnionWith(trackedGuids);

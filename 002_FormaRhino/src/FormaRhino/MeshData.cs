@@ -172,6 +172,7 @@ public class MeshData : DisplayConduit, IDisposable
         foreach (var g in AllGeometry()) g?.Dispose();
 
         Meshes.Clear();
+        Licensing.Clear();
         Enabled = false;
     }
     #endregion

@@ -158,13 +158,13 @@ internal class SiteTreeFetcher
                 vecs.Add(vecs.First());
             }
 
-            // A feature without coordinates adds a null entry to SiteLimits.
+            // A feature without coordinates gives null, which is left out of SiteLimits.
             if (vecs == null)
                 return null;
 
             // Rings are stored in world space using the accumulated child transform.
             return childTf.TransformList(vecs).ToList();
-        }));
+        }).Where(ring => ring != null));
     }
 
     /// <summary>

@@ -193,7 +193,7 @@ namespace FormaRhino
 
                 // construct a mesh - unroll edges
                 var block = Mesh.CreateFromBrep(Brep.CreateFromLoft(new[] { topLn, bottomLn },
-                    pt, projPt, LoftType.Straight, false).FirstOrDefault(), MeshingParameters.DefaultAnalysisMesh);
+                    Point3d.Unset, Point3d.Unset, LoftType.Straight, false).FirstOrDefault(), MeshingParameters.DefaultAnalysisMesh);
                 // A loft that fails on a degenerate segment yields no mesh, and that segment is
                 // skipped.
                 if (block != null)
@@ -355,6 +355,7 @@ namespace FormaRhino
                 // Bytes that do not decode to an image give null.
                 if (new ImageConverter().ConvertFrom(rawTextureBytes) is not Image image)
                     return null;
+                using var decoded = image;
 
                 if (image.Width == 0 || image.Height == 0)
                 {
@@ -491,12 +492,13 @@ namespace FormaRhino
             // Nothing was built when construction stopped on a load error.
             if (!Constructed)
                 return;
-            TerrainMesh?.Dispose();
-            TerrainMesh = null;
+            terrainMesh?.Dispose();
+            terrainMesh = null;
             basicMesh?.Dispose();
             basicMesh = null;
             terrainThickness?.Dispose();
             terrainThickness = null;
+            Licensing.Clear();
             Enabled = false;
         }
     }

@@ -136,7 +136,7 @@ namespace FormaRhinoCore
 			if (string.IsNullOrEmpty(sentryId))
 				return message + "\n" + ESCALATION_NOTICE;
 
-			return $"{message}\\n\\n{SENTRY_COMMENT}\\n\\n\n{ESCALATION_NOTICE}\n\nIf you do contact support, please include the following Error ID with your report so that we may better assist you.\n\nError ID: {sentryId}";
+			return $"{message}\n\n{SENTRY_COMMENT}\n\n\n{ESCALATION_NOTICE}\n\nIf you do contact support, please include the following Error ID with your report so that we may better assist you.\n\nError ID: {sentryId}";
 		}
 
 		// Capture custom error to Sentry for auto-alerting and grouping, sending extra info along for debugging

@@ -70,7 +70,9 @@ namespace FormaRhinoCore
 			try
 			{
 				var a = Assembly.GetExecutingAssembly();
-				return Icon.FromHandle(new Bitmap(a.GetManifestResourceStream(a.GetName().Name + ".EmbeddedResources." + name)).GetHicon());
+				using (var stream = a.GetManifestResourceStream(a.GetName().Name + ".EmbeddedResources." + name))
+				using (var bitmap = new Bitmap(stream))
+					return Icon.FromHandle(bitmap.GetHicon());
 			}
 			catch
 			{
@@ -90,10 +92,10 @@ namespace FormaRhinoCore
 					id = s;
 					break;
 				default:
-					id = obj.GetType().GetProperty("ReferenceID")?.GetValue(obj).ToString() ?? null;
+					id = obj.GetType().GetProperty("ReferenceID")?.GetValue(obj)?.ToString();
 					break;
 			}
-			return string.IsNullOrWhiteSpace(id) ? null : RhinoDoc.ActiveDoc.Objects.Find(new Guid(id));
+			return Guid.TryParse(id, out var guid) ? RhinoDoc.ActiveDoc.Objects.Find(guid) : null;
 		}
 
 		// Parse a Forma (or data explorer) URL into its constituent region, project and proposal components

@@ -8,7 +8,7 @@ namespace Rhino.Geometry
     public class Polyline : List<Point3d>
     {
         public Polyline() { }
-        public Polyline(IEnumerable<Point3d> points) : base(points ?? Enumerable.Empty<Point3d>()) { }
+        public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
         public bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= 1e-12;
 

@@ -12,6 +12,8 @@ namespace Rhino.Geometry
         public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
 
         public static Point3d Origin => new Point3d(0, 0, 0);
+        /// <summary>The host's value for no point (each coordinate its unset number).</summary>
+        public static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
 
         public double DistanceTo(Point3d p) => Math.Sqrt(DistanceToSquared(p));
         public double DistanceToSquared(Point3d p) => (this - p).SquareLength;

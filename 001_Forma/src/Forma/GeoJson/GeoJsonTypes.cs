@@ -28,7 +28,7 @@ namespace Forma.GeoJson
         // MultiPolygon
         public List<List<List<Point3D>>> MultiPolygonCoordinates { get; set; }
 
-        // LineString — 2D [x, y] vertices
+        // LineString — 2D [x, y] vertices; a Z component is not kept
         public List<Point2D> LineStringCoordinates { get; set; }
     }
 
@@ -116,9 +116,11 @@ namespace Forma.GeoJson
                     result.X = reader.GetDouble();
                     reader.Read();
                     result.Y = reader.GetDouble();
-                    // This Read assumes exactly two numbers; a third value such as Z leaves the
-                    // reader off the EndArray and makes deserialization fail.
+                    // Components after X and Y, such as Z, are skipped so that the reader ends on
+                    // the EndArray, as the serializer expects.
                     reader.Read();
+                    while (reader.TokenType != JsonTokenType.EndArray)
+                        reader.Read();
                 }
 
                 return result;

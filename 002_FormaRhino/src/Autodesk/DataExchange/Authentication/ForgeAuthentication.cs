@@ -78,10 +78,12 @@ namespace Autodesk.DataExchange.Authentication
             }
             if (!string.IsNullOrEmpty(_refreshToken))
             {
-                // Returns whatever _token holds afterwards; the refresh logs its errors rather
-                // than throwing, so a failed refresh can return the old or a null token.
+                // The refresh logs its errors rather than throwing, so a failed request returns the
+                // old token; a refresh that leaves no token (e.g. the server rejected the refresh
+                // token) goes on to the sign-in below.
                 await RefreshTokenAsync();
-                return _token;
+                if (!string.IsNullOrEmpty(_token))
+                    return _token;
             }
             await StartAuthAsync();
             return _token;
@@ -102,7 +104,8 @@ namespace Autodesk.DataExchange.Authentication
             if (!string.IsNullOrEmpty(_refreshToken))
             {
                 RefreshToken();
-                return _token;
+                if (!string.IsNullOrEmpty(_token))
+                    return _token;
             }
             // Blocks the calling thread until the browser sign-in finishes or the 60-second token
             // cancels it.
@@ -132,6 +135,9 @@ namespace Autodesk.DataExchange.Authentication
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                 HttpResponseMessage httpResponse = await _client.SendAsync(request, cancellationToken);
+                // An error status (e.g. a rejected token) throws instead of caching its body as
+                // the profile.
+                httpResponse.EnsureSuccessStatusCode();
                 Stream stream = await httpResponse.Content.ReadAsStreamAsync();
                 StreamReader reader = new StreamReader(stream);
                 using (reader)

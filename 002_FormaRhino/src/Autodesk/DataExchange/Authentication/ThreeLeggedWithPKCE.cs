@@ -22,8 +22,7 @@ namespace Autodesk.DataExchange.Authentication
     {
         private readonly string callbackUrl;
         /// <summary>
-        /// Static, so the verifier and its challenge are made once and shared by every instance for
-        /// the life of the process.
+        /// Made anew by each browser sign-in and kept for its code exchange.
         /// </summary>
         private static string codeVerifier;
         private static string code_challenge;
@@ -155,22 +154,16 @@ namespace Autodesk.DataExchange.Authentication
                 // Start listening
                 httpListener.Start();
 
-                // Created once and reused, so the challenge sent here always matches the verifier
-                // sent in the code exchange.
-                if (string.IsNullOrWhiteSpace(codeVerifier))
+                // Created for each sign-in, so the challenge sent here matches the verifier sent in
+                // this sign-in's code exchange and no other.
+                codeVerifier = CryptoRandom.CreateUniqueId();
+                using (var sha256 = SHA256.Create())
                 {
-                    codeVerifier = CryptoRandom.CreateUniqueId();
-                }
-                if (string.IsNullOrWhiteSpace(code_challenge))
-                {
-                    using (var sha256 = SHA256.Create())
-                    {
-                        var codeVerifierBytes = Encoding.UTF8.GetBytes(codeVerifier);
-                        var codeChallengeBytes = sha256.ComputeHash(codeVerifierBytes);
-                        // S256 challenge: the URL-safe base64 of the SHA-256 hash of the verifier,
-                        // as named by code_challenge_method below.
-                        code_challenge = Base64Url.Encode(codeChallengeBytes);
-                    }
+                    var codeVerifierBytes = Encoding.UTF8.GetBytes(codeVerifier);
+                    var codeChallengeBytes = sha256.ComputeHash(codeVerifierBytes);
+                    // S256 challenge: the URL-safe base64 of the SHA-256 hash of the verifier,
+                    // as named by code_challenge_method below.
+                    code_challenge = Base64Url.Encode(codeChallengeBytes);
                 }
 
                 var url = _forgeAuthUrl + "/authentication/v2/authorize";
@@ -214,23 +207,29 @@ namespace Autodesk.DataExchange.Authentication
                 var buffer = Encoding.UTF8.GetBytes(responseString);
                 response.ContentLength64 = buffer.Length;
                 var responseOutput = response.OutputStream;
-                // Not awaited; the page is written and the listener stopped in the background
-                // while the query string is checked.
+                var listener = httpListener;
+                // Not awaited; the page is written and the listener stopped and closed in the
+                // background while the query string is checked.
                 responseOutput.WriteAsync(buffer, 0, buffer.Length).ContinueWith((task) =>
                 {
                     responseOutput.Close();
-                    httpListener.Stop();
+                    listener.Stop();
+                    listener.Close();
                     Console.WriteLine("HTTP server stopped.");
                 });
-                // Error, missing code or state, or a state mismatch all return quietly, leaving
-                // the token unset.
+                // The write continuation owns the listener from here on.
+                httpListener = null;
+                // Error, missing code or state, or a state mismatch all end the sign-in as failed,
+                // leaving the token unset.
                 if (context.Request.QueryString.Get("error") != null)
                 {
+                    LoginFailed?.Invoke();
                     return;
                 }
                 if (context.Request.QueryString.Get("code") == null
                     || context.Request.QueryString.Get("state") == null)
                 {
+                    LoginFailed?.Invoke();
                     return;
                 }
 
@@ -238,6 +237,7 @@ namespace Autodesk.DataExchange.Authentication
                 var code = context.Request.QueryString.Get("code");
                 if (context.Request.QueryString.Get("state") != state)
                 {
+                    LoginFailed?.Invoke();
                     return;
                 }
                 await PerformCodeExchange(code, codeVerifier, redirectURI).ConfigureAwait(false);
@@ -256,8 +256,8 @@ namespace Autodesk.DataExchange.Authentication
             }
             finally
             {
-                // Stops the listener on every exit path unless the write continuation has already
-                // stopped it.
+                // Stops the listener on every exit path unless it was handed to the write
+                // continuation.
                 if (httpListener?.IsListening ?? false)
                 {
                     httpListener.Stop();
