@@ -832,7 +832,7 @@ namespace FormaRhino
             // Curve based geometry
             if(info.Roads.Any())
             {
-                var roads = new MeshData(Color.FromArgb(156, 156, 156), transpacency: 0);
+                var roads = new MeshData(Color.FromArgb(156, 156, 156), transparency: 0);
                 Meshes[Category.Roads] = roads;
                 using (var curveData = new CurveData(info, default(System.Drawing.Color), Category.Roads, curveThickness: 1))
                     roads.FromRoadData(curveData, terrain, info.ScaleTf);

@@ -451,7 +451,7 @@ namespace FormaRhino
 
         private void Layers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            SelectedLayersChaged();
+            SelectedLayersChanged();
             if (e.NewItems != null)
             {
                 foreach (LayerItem layer in e.NewItems)
@@ -472,7 +472,7 @@ namespace FormaRhino
             }
         }
 
-        internal void SelectedLayersChaged()
+        internal void SelectedLayersChanged()
         {
             NotifyPropertyChanged(nameof(LayersCount));
             NotifyPropertyChanged(nameof(AllNoneLayers));
@@ -519,11 +519,11 @@ namespace FormaRhino
                 if (others.Any())
                     foreach (LayerItem layer in others)
                         layer.IsChecked = pressed.IsChecked;
-                SelectedLayersChaged();
+                SelectedLayersChanged();
                 listenToEvents = true;
             }
             if (e.PropertyName == "SelectionMode")
-                SelectedLayersChaged();
+                SelectedLayersChanged();
             if (e.PropertyName == "Category")
             {
                 var others = Layers.Where(l => l.UiSelected && l != pressed);

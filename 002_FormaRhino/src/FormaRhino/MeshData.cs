@@ -29,10 +29,10 @@ public class MeshData : DisplayConduit, IDisposable
     internal readonly DisplayMaterial Material;
     internal int CurveThickness = 1;
 
-    public MeshData(System.Drawing.Color col, double transpacency = 00)
+    public MeshData(System.Drawing.Color col, double transparency = 0)
     {
         DisplayColor = col;
-        Material = new DisplayMaterial(col, transpacency);
+        Material = new DisplayMaterial(col, transparency);
     }
 
     /// <summary>
