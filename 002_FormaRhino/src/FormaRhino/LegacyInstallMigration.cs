@@ -100,7 +100,7 @@ namespace FormaRhino
         {
             if (button == ButtonType.Confirm)
             {
-                Utils.ShellExecuteUrl("https://www.food4rhino.com/en/app/forma-plug-in-for-rhino");
+                Utils.ShellExecuteUrl(InstallDistribution.Food4RhinoAppUrl);
             }
 
             // Both buttons mark the nudge dismissed, so it is shown at most until the first click.

@@ -232,7 +232,7 @@ namespace FormaRhino
                                     Properties = new Properties
                                     {
                                         Category = category,
-                                        ElementProvider = "Rhino"
+                                        ElementProvider = FormaConstants.ElementProvider
                                     },
                                     Representations = new Dictionary<string, Linked>
                                     {
@@ -262,7 +262,7 @@ namespace FormaRhino
                                     Properties = new Properties2
                                     {
                                         Category = category,
-                                        ElementProvider = "Rhino"
+                                        ElementProvider = FormaConstants.ElementProvider
                                     },
                                     Representations = new Dictionary<string, Anonymous2>
                                     {
@@ -1113,7 +1113,7 @@ namespace FormaRhino
         readonly Color SiteBoundary = Color.FromArgb(207, 171, 174);
 
         internal Rhino.DocObjects.Layer AddOrGetSmLayer(string n, Color c,
-            string rootLayName = "Forma layers", double plotWeight = -1.0)
+            string rootLayName = RootLayerName, double plotWeight = -1.0)
         {
             var umlLayerPath = rootLayName + "::" + n;
 
