@@ -283,9 +283,9 @@ namespace FormaRhino
                                 return new ElementPushResult { Urn = response?.Urn, ElementLabel = elementLabel };
                             }
                         }
-                        catch (Exception surfaceEx)
+                        catch (Exception ex)
                         {
-                            var info = ApiErrorInfo.From(surfaceEx);
+                            var info = ApiErrorInfo.From(ex);
                             return new ElementPushResult { ElementLabel = elementLabel, ErrorMessage = info.Message, StatusCode = info.StatusCode };
                         }
                     });
@@ -585,13 +585,13 @@ namespace FormaRhino
         {
             return Doc.Layers[layerIndex].Id;
         }
-        private List<(Mesh m, Guid id)> GetAllGeometryAsMesh(int layerId, ref int numGeo)
+        private List<(Mesh m, Guid id)> GetAllGeometryAsMesh(int layerIndex, ref int numGeo)
         {
             var settings = new ObjectEnumeratorSettings
             {
                 ObjectTypeFilter = ObjectType.Surface | ObjectType.Extrusion |
                                          ObjectType.Brep | ObjectType.Mesh | ObjectType.SubD,
-                LayerIndexFilter = layerId,
+                LayerIndexFilter = layerIndex,
                 DeletedObjects = false
             };
             var objs = Doc.Objects.FindByFilter(settings);
@@ -608,7 +608,7 @@ namespace FormaRhino
             settings = new ObjectEnumeratorSettings
             {
                 ObjectTypeFilter = ObjectType.InstanceReference,
-                LayerIndexFilter = layerId,
+                LayerIndexFilter = layerIndex,
                 DeletedObjects = false
             };
             var blocks = Doc.Objects.FindByFilter(settings);
@@ -617,7 +617,7 @@ namespace FormaRhino
             numGeo += objs.Length + blocks.Length;
             foreach (var block in blocks)
             {
-                var mesh = AddInstanceGeometry(block as InstanceObject, layerId);
+                var mesh = AddInstanceGeometry(block as InstanceObject, layerIndex);
                 if (mesh != null && mesh.Vertices.Count > 0)
                     meshes.Add((mesh, block.Id));
             }
@@ -672,11 +672,11 @@ namespace FormaRhino
         /// Collects the mesh geometry of a block instance and its nested instances.
         /// </summary>
         /// <param name="instance">The instance we're getting mesh geometry from</param>
-        /// <param name="layerId">We know we've got this, and it saves looking it up each time</param>
+        /// <param name="layerIndex">We know we've got this, and it saves looking it up each time</param>
         /// <param name="mesh">An existing mesh to append this and all sub-objects, if null create a new one</param>
         /// <param name="transform">We've already extracted the transform, so pass it in</param>
         /// <returns>A mesh containing all the mesh patches from this and all the sub-objects. Null means no object geometry was found.</returns>
-        private Mesh AddInstanceGeometry(InstanceObject instance, int layerId, Mesh mesh = null, Transform transform = default(Transform))
+        private Mesh AddInstanceGeometry(InstanceObject instance, int layerIndex, Mesh mesh = null, Transform transform = default(Transform))
         {
             var definition = instance?.InstanceDefinition;
             if (definition == null) return null;
@@ -698,12 +698,12 @@ namespace FormaRhino
                 if (obj is InstanceObject iObj)
                 {
                     // Nested blocks append into the same mesh. Their own objects are filtered by
-                    // layerId, just as the outer block's objects are.
-                    AddInstanceGeometry(iObj, layerId, mesh, objTransform);
+                    // layerIndex, just as the outer block's objects are.
+                    AddInstanceGeometry(iObj, layerIndex, mesh, objTransform);
                 }
                 // Only block members on the exported layer are included, no matter which layer the
                 // block instance itself sits on.
-                if (obj.Attributes.LayerIndex == layerId && ValidGeometry.Contains(obj.ObjectType))
+                if (obj.Attributes.LayerIndex == layerIndex && ValidGeometry.Contains(obj.ObjectType))
                 {
                     var meshObj = GetMeshGeometry(obj.Geometry);
                     if (meshObj != null)
@@ -1030,8 +1030,7 @@ namespace FormaRhino
 
                 if (toBake.Count == 0)
                 {
-                    var wasUpdated = cd.Name + " could not be exported due to licensing resrictions.";
-                    MainVM.Instance.AddNotification("Export Limitations", wasUpdated);
+                    MainVM.Instance.AddNotification("Export Limitations", cd.Name + " could not be exported due to licensing resrictions.");
                     return false;
                 }
 
@@ -1115,10 +1114,10 @@ namespace FormaRhino
         internal Rhino.DocObjects.Layer AddOrGetSmLayer(string n, Color c,
             string rootLayName = RootLayerName, double plotWeight = -1.0)
         {
-            var umlLayerPath = rootLayName + "::" + n;
+            var fullLayerPath = rootLayName + "::" + n;
 
             var layers = Doc.Layers;
-            var existingLayerIndex = layers.FindByFullPath(umlLayerPath, -1);
+            var existingLayerIndex = layers.FindByFullPath(fullLayerPath, -1);
 
             // A layer already at the root::name path is returned unchanged, without updating its
             // colour or plot weight.

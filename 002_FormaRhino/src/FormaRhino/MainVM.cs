@@ -342,7 +342,6 @@ namespace FormaRhino
                 return;
             Notifications.Remove(notif);
             notif.RemoveRhinoNotification();
-            notif = null;
         }
 
         private void Notifications_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -696,8 +695,8 @@ namespace FormaRhino
 
         private void ReportFormaLayerBaked(Category layer)
         {
-            Logging.ReportAction(Project, "rhino: bake-forma-layer", additionalData: ("layer", (object)layer));
-            Logging.ReportAction(Project, "Use", true, ("layer", (object)layer), ("rhino_action", "bake_forma_layer"));
+            Logging.ReportAction(Project, "rhino: bake-forma-layer", additionalData: ("layer", layer));
+            Logging.ReportAction(Project, "Use", true, ("layer", layer), ("rhino_action", "bake_forma_layer"));
         }
 
         private void ReportFormaLayerOnOff(string layer, bool v)

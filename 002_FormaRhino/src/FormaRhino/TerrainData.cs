@@ -252,9 +252,9 @@ namespace FormaRhino
             // generate the textures
             var srid = GetSrid(info.Terrain?.Properties);
             var bbox = FormaRhinoCore.Utils.GetBbox(info.Terrain?.Properties);
-            var dxf = GetTerrainImage(dataRegion, srid, bbox, project, true);
-            if (!string.IsNullOrWhiteSpace(dxf))
-                SatelliteTexture = new Rhino.DocObjects.Texture() { FileName = dxf, Enabled = true };
+            var satelliteImage = GetTerrainImage(dataRegion, srid, bbox, project, true);
+            if (!string.IsNullOrWhiteSpace(satelliteImage))
+                SatelliteTexture = new Rhino.DocObjects.Texture() { FileName = satelliteImage, Enabled = true };
 
             var osm = GetTerrainImage(dataRegion, srid, bbox, project, false);
             if (!string.IsNullOrWhiteSpace(osm))
