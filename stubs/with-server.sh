@@ -16,7 +16,7 @@ server=$!
 # The browser stand-in, put on PATH under the links the plug-in opens (see stubs/browser.sh).
 browser=$(mktemp -d)
 trap 'kill $server 2>/dev/null; rm -rf "$browser"' EXIT
-for url in $(grep -rhoE 'https://(developer\.api\.autodesk\.com/authentication/v2/logout|www\.food4rhino\.com/[^"]+)' 002_FormaRhino/src | sed 's#^https://##' | sort -u); do
+for url in $(grep -rhoE 'https://(developer\.api\.autodesk\.com/authentication/v2/logout|www\.food4rhino\.com/[^"]+)' FormaRhino/src | sed 's#^https://##' | sort -u); do
   mkdir -p "$browser/https:/${url%/*}" && ln -s "$PWD/stubs/browser.sh" "$browser/https:/$url"
 done
 export PATH="$browser:$PATH" FORMA_BROWSER_LOG="$browser/opened.log"

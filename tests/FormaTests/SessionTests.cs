@@ -263,7 +263,7 @@ namespace FormaTests
         public void HostProgramLoadsThePlugInAndOpensThePanel()
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            var host = Process.Start(new ProcessStartInfo("mono", "examples/FormaHost/bin/Debug/net48/FormaHost.exe 002_FormaRhino/src/bin/Debug/net48/FormaRhino.dll")
+            var host = Process.Start(new ProcessStartInfo("mono", "examples/FormaHost/bin/Debug/net48/FormaHost.exe FormaRhino/src/bin/Debug/net48/FormaRhino.dll")
             { WorkingDirectory = root, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
             host.StandardInput.WriteLine("Forma");
             host.StandardInput.Close();
